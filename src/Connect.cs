@@ -31,6 +31,7 @@ namespace ApkLauncher
 
         private DTE2 _applicationObject;
         private AddIn _addInInstance;
+        private WindowEvents m_toolWindowEvents;
 
 
 		/// <summary>
@@ -38,6 +39,81 @@ namespace ApkLauncher
 		/// </summary>
 		public Connect()
 		{
+		}
+
+		/// <summary>
+		/// Called when the Add-in is being loaded: keeps the host and add-in objects, puts the two
+		/// commands on the Tools menu and creates the GDB Console tool window.
+		/// </summary>
+		/// <param name='application'>Root object of the host application.</param>
+		/// <param name='connectMode'>Describes how the Add-in is being loaded.</param>
+		/// <param name='addInInst'>Object representing this Add-in.</param>
+		/// <param name='custom'>Array of parameters that are host application specific.</param>
+		/// <seealso class='IDTExtensibility2' />
+		public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
+		{
+			_applicationObject = (DTE2)application;
+			_addInInstance = (AddIn)addInInst;
+
+			AddToolsMenuCommand("ApkLauncher", "Launch an apk on a device and debug it with gdb");
+			AddToolsMenuCommand("GDBConsole", "Show the GDB Console");
+
+			if (toolWindow == null)
+			{
+				CreateGdbConsoleWindow();
+			}
+		}
+
+		// Registers the named command "ApkLauncher.Connect.<name>" and puts it on the Tools menu,
+		// unless an earlier load already did.
+		private void AddToolsMenuCommand(string name, string tooltip)
+		{
+			Commands2 commands = (Commands2)_applicationObject.Commands;
+			try
+			{
+				commands.Item(_addInInstance.ProgID + "." + name, -1);
+				return;
+			}
+			catch (ArgumentException)
+			{
+				// Not registered yet.
+			}
+
+			object[] contextGUIDS = new object[] { };
+			Command command = commands.AddNamedCommand2(_addInInstance, name, name, tooltip, true, 59, ref contextGUIDS,
+				(int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled,
+				(int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
+
+			var menuBar = ((Microsoft.VisualStudio.CommandBars.CommandBars)_applicationObject.CommandBars)["MenuBar"];
+			var toolsPopup = (Microsoft.VisualStudio.CommandBars.CommandBarPopup)menuBar.Controls["Tools"];
+			command.AddControl(toolsPopup.CommandBar, 1);
+		}
+
+		private void CreateGdbConsoleWindow()
+		{
+			var site = (Microsoft.VisualStudio.OLE.Interop.IServiceProvider)_applicationObject;
+			var uiShell = (Microsoft.VisualStudio.Shell.Interop.IVsUIShell)new Microsoft.VisualStudio.Shell.ServiceProvider(site)
+				.GetService(typeof(Microsoft.VisualStudio.Shell.Interop.SVsUIShell));
+
+			m_GdbConsoleWindow = new GdbConsoleWindow();
+			m_GdbConsole = (GdbConsole)m_GdbConsoleWindow.Content;
+
+			Guid noGuid = Guid.Empty;
+			Guid persistenceSlot = typeof(GdbConsoleWindow).GUID;
+			Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame frame;
+			ErrorHandler.ThrowOnFailure(uiShell.CreateToolWindow((uint)Microsoft.VisualStudio.Shell.Interop.__VSCREATETOOLWIN.CTW_fInitNew, 0,
+				m_GdbConsoleWindow, ref noGuid, ref persistenceSlot, ref noGuid, site, m_GdbConsoleWindow.Caption, null, out frame));
+			toolWindow = Microsoft.VisualStudio.Shell.VsShellUtilities.GetWindowObject(frame);
+
+			// Kept in a field: the host only raises events while their object is referenced.
+			m_toolWindowEvents = _applicationObject.Events.get_WindowEvents(toolWindow);
+			m_toolWindowEvents.WindowActivated += delegate(Window gotFocus, Window lostFocus)
+			{
+				if (gotFocus == toolWindow)
+				{
+					m_GdbConsole.SafeOnFrameSelected();
+				}
+			};
 		}
 
 		/// <summary>

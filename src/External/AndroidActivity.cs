@@ -101,7 +101,7 @@ namespace ApkLauncher.External
                 DateTime deviceAPKTime = Internal.AdbFacade.AdbRetrieveModifiedTime(device, this.PackageName); 
                 
                 // Then the time of the last upload of the apk
-                DateTime packageLastWriteTime = File.GetLastWriteTime(apkPackage);
+                DateTime packageLastWriteTime = File.GetLastWriteTimeUtc(apkPackage);
 
                 // Then the time of the last check.. Stored in a txt file in the temp directory
                 string TempCheckFile = Path.Combine(workingDir, "AndroidTemp", Path.GetFileName(apkPackage) + device._SerialNumber + ".txt");                
@@ -119,7 +119,7 @@ namespace ApkLauncher.External
                         // Next we compare our current time with the last check
                         if (File.Exists(TempCheckFile))
                         {
-                            DateTime lastCheckTime = File.GetLastWriteTime(TempCheckFile);
+                            DateTime lastCheckTime = File.GetLastWriteTimeUtc(TempCheckFile);
 
                             // We compare the time of the check with the time it was modified last
                             if (lastCheckTime > packageLastWriteTime)

@@ -50,6 +50,13 @@ namespace Microsoft.VisualStudio.VCProjectEngine
     
     [ComImport]
     [TypeIdentifier]
+    [Guid("60DDDAB8-1862-477F-8995-BB83FB33FCDA")]
+    public interface VCProjectItem
+    {
+    }
+
+    [ComImport]
+    [TypeIdentifier]
     [Guid("885C172E-5B7A-43B9-8AD0-697F48233772")]
     public interface VCProject : VCProjectItem
     {
