@@ -25,16 +25,9 @@ namespace ApkLauncher.Tests
 
         public void Dispose() => t.Dispose();
 
-        private InstalledAndroidActivity Install(string workDir)
-        {
-            AndroidActivity activity = AndroidActivity.CreateActivityFromManifest(
-                Path.Combine(workDir, "AndroidTemp", "x86", "AndroidManifest.xml"), "x86");
-            return activity.InstallPackage(AndroidDevice.GetConnectedDevices().Single(), TestDevice.ApkOf(workDir), workDir);
-        }
-
         private GdbServerConnection StartGdbServer(string workDir)
         {
-            return GdbServerConnection.runGdbServerConnection(Install(workDir), TestDevice.ApkOf(workDir), workDir, 55555, true, false);
+            return GdbServerConnection.runGdbServerConnection(TestDevice.Install(AndroidDevice.GetConnectedDevices().Single(), workDir), TestDevice.ApkOf(workDir), workDir, 55555, true, false);
         }
 
         /// <summary>Collects a process's output lines; Ended is set once its output closes.</summary>
@@ -120,7 +113,7 @@ namespace ApkLauncher.Tests
         [Fact]
         public void JdbConnection_SetsTheDebugAppForwardsJdwpAndStartsJdb()
         {
-            InstalledAndroidActivity installed = Install(t.LayOutBuild("game", false));
+            InstalledAndroidActivity installed = TestDevice.Install(AndroidDevice.GetConnectedDevices().Single(), t.LayOutBuild("game", false));
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             ushort port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;

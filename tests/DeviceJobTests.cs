@@ -27,17 +27,6 @@ namespace ApkLauncher.Tests
             return result.Item1;
         }
 
-        private static InstalledAndroidActivity Install(AndroidDevice device, string workDir)
-        {
-            string apk = TestDevice.ApkOf(workDir);
-            string manifest = Path.Combine(workDir, HelpfulFunctions.GetApkManifestFile(AaptFacade.AaptGetApkArch(apk)));
-            AndroidActivity activity = AndroidActivity.CreateActivityFromManifest(manifest, "x86");
-            var result = TestDevice.Await<Tuple<InstalledAndroidActivity, Exception>>(done =>
-                activity.InstallPackageAsync(device, apk, workDir, (installed, error) => done(Tuple.Create(installed, error))));
-            Assert.Null(result.Item2);
-            return result.Item1;
-        }
-
         [Fact]
         public void GetConnectedDevices_GivesEachDeviceWithBrandAndModel()
         {
@@ -65,16 +54,16 @@ namespace ApkLauncher.Tests
             File.SetLastWriteTime(TestDevice.ApkOf(workDir), DateTime.Now.AddMinutes(-1));
             AndroidDevice device = ConnectedDevices().Single();
 
-            InstalledAndroidActivity installed = Install(device, workDir);
+            InstalledAndroidActivity installed = TestDevice.Install(device, workDir);
             Assert.Equal("InstalledActivity: Device - Acme One (emu1) Intent: com.example.demo/android.app.NativeActivity", installed.ToString());
             string firstInstall = File.ReadAllText(installedTime);
 
             Thread.Sleep(1100);
-            Assert.NotNull(Install(device, workDir));
+            Assert.NotNull(TestDevice.Install(device, workDir));
             Assert.Equal(firstInstall, File.ReadAllText(installedTime));
 
             TestDevice.BuildApk(Path.Combine(workDir, "build"), false, "x86");
-            Assert.NotNull(Install(device, workDir));
+            Assert.NotNull(TestDevice.Install(device, workDir));
             Assert.NotEqual(firstInstall, File.ReadAllText(installedTime));
         }
 
@@ -82,7 +71,7 @@ namespace ApkLauncher.Tests
         public void StartActivity_RunsTheAppAndUnInstallPackage_RemovesIt()
         {
             string packageDir = Path.Combine(t.AddDevice("emu1"), "packages", TestDevice.Package);
-            InstalledAndroidActivity installed = Install(ConnectedDevices().Single(), t.LayOutBuild("game", false));
+            InstalledAndroidActivity installed = TestDevice.Install(ConnectedDevices().Single(), t.LayOutBuild("game", false));
 
             installed.StartActivity(true);
             Assert.Single(t.Running("emu1", TestDevice.Package));

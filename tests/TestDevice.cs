@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using ApkLauncher.External;
+using ApkLauncher.Internal;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -113,18 +115,34 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
         /// <summary>Host pids of the processes a device lists under that name.</summary>
         public int[] Running(string serial, string name)
         {
-            string ps = Path.Combine(State, serial, "ps");
+            return Listed(Path.Combine(State, serial)).Where(pid => File.ReadAllText(Path.Combine(State, serial, "ps", pid.ToString())).Trim() == name).ToArray();
+        }
+
+        // The pids a device lists whose host processes still run.
+        private static int[] Listed(string device)
+        {
+            string ps = Path.Combine(device, "ps");
             if (!Directory.Exists(ps))
                 return new int[0];
-            return Directory.GetFiles(ps)
-                .Where(f => File.ReadAllText(f).Trim() == name && IsAlive(int.Parse(Path.GetFileName(f))))
-                .Select(f => int.Parse(Path.GetFileName(f))).ToArray();
+            return Directory.GetFiles(ps).Select(f => int.Parse(Path.GetFileName(f))).Where(IsAlive).ToArray();
         }
 
         private static bool IsAlive(int pid)
         {
             string stat = "/proc/" + pid + "/stat";
             return File.Exists(stat) && File.ReadAllText(stat).Split(' ')[2] != "Z";
+        }
+
+        /// <summary>Installs the build in workDir on the device the way Connect does.</summary>
+        public static InstalledAndroidActivity Install(AndroidDevice device, string workDir)
+        {
+            string apk = ApkOf(workDir);
+            string arch = AaptFacade.AaptGetApkArch(apk);
+            AndroidActivity activity = AndroidActivity.CreateActivityFromManifest(Path.Combine(workDir, HelpfulFunctions.GetApkManifestFile(arch)), arch);
+            var result = Await<Tuple<InstalledAndroidActivity, Exception>>(done =>
+                activity.InstallPackageAsync(device, apk, workDir, (installed, error) => done(Tuple.Create(installed, error))));
+            Assert.Null(result.Item2);
+            return result.Item1;
         }
 
         /// <summary>Waits for the callback that an ...Async call of the add-in gives its handler.</summary>
@@ -152,13 +170,9 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
 
         public void Dispose()
         {
-            foreach (var f in Directory.GetFiles(State, "*", SearchOption.AllDirectories).Where(f => Path.GetFileName(Path.GetDirectoryName(f)) == "ps"))
+            foreach (int pid in Directory.GetDirectories(State).SelectMany(Listed))
             {
-                int pid = int.Parse(Path.GetFileName(f));
-                if (IsAlive(pid))
-                {
-                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
-                }
+                try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
             }
             Directory.Delete(Root, true);
         }
