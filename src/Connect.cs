@@ -303,7 +303,7 @@ namespace ApkLauncher
                             SolutionConfiguration config = (solution as Solution).SolutionBuild.ActiveConfiguration;
                             // The name is used as a key into the VC project's Configurations
                             // collection, so it must match exactly, including the platform part.
-                            string ConfigName = config.Name; // Note: Has to be of the form Debug | x64
+                            string ConfigName = config.Name + "|" + ((SolutionConfiguration2)config).PlatformName; // Of the form Debug|x64
 
                             // Test they can actually find the Startup project and get the 
                             Projects projects = (solution as Solution).Projects;
@@ -458,7 +458,18 @@ namespace ApkLauncher
 
                         // The manifest file name depends on the package architecture, so the
                         // architecture must be read before the manifest is parsed.
-                        string arch = AaptFacade.AaptGetApkArch(m_apkPath);
+                        // Runs on a thread-pool thread, so a failure is reported here rather than
+                        // thrown out of it.
+                        string arch;
+                        try
+                        {
+                            arch = AaptFacade.AaptGetApkArch(m_apkPath);
+                        }
+                        catch (InvalidOperationException e)
+                        {
+                            m_GdbConsole.SafeOutputTextLn("ERROR: " + e.Message);
+                            return;
+                        }
                         string manifestFile = HelpfulFunctions.GetApkManifestFile(arch);
 
                         string manifestPath = Path.Combine(m_workingDir, manifestFile);
@@ -490,8 +501,8 @@ namespace ApkLauncher
         }
 
         /// <summary>
-        /// Called from the thread pool once installation finishes; a null activity without an
-        /// exception means InstallPackage swallowed an error.
+        /// Called from the thread pool once installation finishes, with the activity or with the
+        /// exception that InstallPackage threw.
         /// </summary>
         private void InstalledPackage(InstalledAndroidActivity activity, Exception CauseWhyFailed)
         {
@@ -509,12 +520,24 @@ namespace ApkLauncher
                 {
                     m_GdbConsole.SafeOutputTextLn("Launching GDBServer.");
 
-                    GdbServerConnection gdbServer = GdbServerConnection.runGdbServerConnection(activity,
-                        m_apkPath,
-                        m_workingDir,
-                        55555,
-                        true,
-                        m_DelayedDebuggerConnect);
+                    // A missing bin folder or manifest throws; on this thread-pool thread it is
+                    // reported here rather than thrown out of it.
+                    GdbServerConnection gdbServer;
+                    try
+                    {
+                        gdbServer = GdbServerConnection.runGdbServerConnection(activity,
+                            m_apkPath,
+                            m_workingDir,
+                            55555,
+                            true,
+                            m_DelayedDebuggerConnect);
+                    }
+                    catch (Exception e)
+                    {
+                        m_GdbConsole.SafeOutputTextLn("ERROR: " + e.Message);
+                        m_GdbConsole.SafeOutputTextLn("Was not able to launch Gdb Server Connection. Please try again.");
+                        return;
+                    }
 
                     if (gdbServer == null)
                     {
@@ -526,20 +549,22 @@ namespace ApkLauncher
                         DataReceivedEventHandler errorHandle = new DataReceivedEventHandler(DebugError);
 
                         // Passed to the gdb client as "-x <path>" so it runs the init script the
-                        // server connection produced.
-                        string InitPath = string.Format("-x {0}", gdbServer.getGdbInitPath());
+                        // server connection produced; quoted, as the working folder may hold spaces.
+                        string InitPath = string.Format("-x \"{0}\"", gdbServer.getGdbInitPath());
                         try
                         {
                             m_clientConnection = GdbClientConnection.runGdbClientConnection(gdbServer, InitPath, outputHandle, errorHandle);
                         }
                         catch (GdbClientConfigurationException e)
                         {
+                            gdbServer.Dispose();
                             m_GdbConsole.SafeOutputTextLn("ERROR: " + e.Message);
                             m_GdbConsole.SafeOutputTextLn("Error launching gdb client.");
                             return;
                         }
                         catch
                         {                         
+                            gdbServer.Dispose();
                             m_GdbConsole.SafeOutputTextLn("Error launching gdb client.");
                             return;
                         }

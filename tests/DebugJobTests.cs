@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using ApkLauncher.External;
 using Xunit;
 
@@ -64,7 +65,7 @@ namespace ApkLauncher.Tests
 
             Assert.NotNull(server);
             Assert.Contains("tcp:55555 tcp:55555", File.ReadAllLines(Path.Combine(t.State, "emu1", "forward")));
-            Assert.Equal(new[] { $"set solib-search-path {workDir}/{Path.Combine("AndroidTemp", "x86", "debugtmp")}/", $"file {temp}/app_process", "target remote :55555" },
+            Assert.Equal(new[] { $"set solib-search-path {workDir}/{Path.Combine("AndroidTemp", "x86", "debugtmp")}/", $"file \"{temp}/app_process\"", "target remote :55555" },
                 File.ReadAllLines(server.getGdbInitPath()));
             Assert.Equal("host library", File.ReadAllText(Path.Combine(temp, "libdemo.so")));
             Assert.All(new[] { "libc.so", "linker", "app_process" }, f => Assert.True(new FileInfo(Path.Combine(temp, f)).Length > 0, f));
@@ -80,6 +81,19 @@ namespace ApkLauncher.Tests
 
             Assert.Null(StartGdbServer(t.LayOutBuild("nogdbserver", false)));
             Assert.Empty(t.Running("emu1", "lib/gdbserver"));
+
+            // gdbserver ends at once when its port is taken; the wait for it gives up.
+            var taken = new TcpListener(IPAddress.Any, 55555);
+            taken.Start();
+            try
+            {
+                var attach = Task.Run(() => StartGdbServer(t.LayOutBuild("taken", true)));
+                Assert.True(attach.Wait(60000), "the wait for gdbserver did not end");
+            }
+            finally
+            {
+                taken.Stop();
+            }
         }
 
         [Fact]
@@ -92,12 +106,12 @@ namespace ApkLauncher.Tests
             string emptyNdk = Path.Combine(t.Root, "ndk");
             Directory.CreateDirectory(emptyNdk);
             Environment.SetEnvironmentVariable("ANDROID_NDK_ROOT", emptyNdk);
-            var missing = Assert.ThrowsAny<Exception>(() => GdbClientConnection.runGdbClientConnection(server, "-x " + server.getGdbInitPath(), output.Handler, error.Handler));
+            var missing = Assert.ThrowsAny<Exception>(() => GdbClientConnection.runGdbClientConnection(server, string.Format("-x \"{0}\"", server.getGdbInitPath()), output.Handler, error.Handler));
             Assert.Equal("GdbClientConfigurationException", missing.GetType().Name);
             Assert.Contains(Path.Combine(emptyNdk, "toolchains", "x86-4.6", "prebuilt"), missing.Message);
             Environment.SetEnvironmentVariable("ANDROID_NDK_ROOT", Path.Combine(TestDevice.Stubs, "android-ndk"));
 
-            GdbClientConnection client = GdbClientConnection.runGdbClientConnection(server, "-x " + server.getGdbInitPath(), output.Handler, error.Handler);
+            GdbClientConnection client = GdbClientConnection.runGdbClientConnection(server, string.Format("-x \"{0}\"", server.getGdbInitPath()), output.Handler, error.Handler);
             try
             {
                 client.GetBacktrace();

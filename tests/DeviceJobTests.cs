@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using ApkLauncher.External;
 using ApkLauncher.Internal;
 using Xunit;
@@ -21,10 +22,20 @@ namespace ApkLauncher.Tests
 
         private static List<AndroidDevice> ConnectedDevices()
         {
-            var result = TestDevice.Await<Tuple<List<AndroidDevice>, Exception>>(done =>
-                AndroidDevice.GetConnectedDevicesAsync((devices, error) => done(Tuple.Create(devices, error))));
+            var result = ListDevices();
             Assert.Null(result.Item2);
             return result.Item1;
+        }
+
+        private static Tuple<List<AndroidDevice>, Exception> ListDevices()
+        {
+            return TestDevice.Await<Tuple<List<AndroidDevice>, Exception>>(done =>
+                AndroidDevice.GetConnectedDevicesAsync((devices, error) => done(Tuple.Create(devices, error))));
+        }
+
+        private sealed class Package : InstalledAndroidPackage
+        {
+            public Package(AndroidDevice device, string dataDirectory) : base(device, TestDevice.Package, dataDirectory, "x86") { }
         }
 
         [Fact]
@@ -37,6 +48,24 @@ namespace ApkLauncher.Tests
 
             Assert.Equal(new[] { "Device - Acme One (emu1)", "Device - Bolt Two (emu2)" },
                 ConnectedDevices().Select(d => d.ToString()).OrderBy(s => s));
+
+            // Without adb the handler gets the failure, not an empty list.
+            Environment.SetEnvironmentVariable("ANDROID_SDK_ROOT", t.Root);
+            var failed = ListDevices();
+            Assert.Null(failed.Item1);
+            Assert.IsType<InvalidOperationException>(failed.Item2);
+        }
+
+        [Fact]
+        public void InstalledPackages_OfOneNameOnOneDevice_AreOneKey()
+        {
+            t.AddDevice("emu1");
+            AndroidDevice device = ConnectedDevices().Single();
+            var first = new Package(device, "/data/data/" + TestDevice.Package);
+            var second = new Package(device, "/data/user/0/" + TestDevice.Package);
+
+            Assert.Equal(first, second);
+            Assert.Single(new HashSet<InstalledAndroidPackage> { first, second });
         }
 
         [Fact]
@@ -44,6 +73,31 @@ namespace ApkLauncher.Tests
         {
             Assert.Equal("x86", AaptFacade.AaptGetApkArch(TestDevice.BuildApk(Path.Combine(t.Root, "one"), false, "x86")));
             Assert.Equal("fat", AaptFacade.AaptGetApkArch(TestDevice.BuildApk(Path.Combine(t.Root, "two"), false, "armeabi-v7a", "x86")));
+        }
+
+        [Fact]
+        public void AaptDumpXmlTree_RunsTheSdksAaptAndGivesTheWholeDump()
+        {
+            // The dump prints the label twice, more than a pipe holds.
+            string label = new string('x', 70000);
+            string dir = Path.Combine(t.Root, "big");
+            TestDevice.WriteManifest(Path.Combine(dir, "AndroidManifest.xml"), label: label);
+            string apk = TestDevice.BuildApk(dir, false, "x86");
+
+            // aapt is in the SDK, not on the search path.
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", TestDevice.Stubs);
+            try
+            {
+                var dump = Task.Run(() => new StreamReader(AaptFacade.AaptDumpXmlTree(apk, "AndroidManifest.xml")).ReadToEnd());
+                Assert.True(dump.Wait(30000), "the dump did not end");
+                Assert.Contains("A: package=\"" + TestDevice.Package + "\"", dump.Result);
+                Assert.Contains(label + "\" (Raw: \"" + label + "\")", dump.Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
         }
 
         [Fact]
@@ -65,6 +119,28 @@ namespace ApkLauncher.Tests
             TestDevice.BuildApk(Path.Combine(workDir, "build"), false, "x86");
             Assert.NotNull(TestDevice.Install(device, workDir));
             Assert.NotEqual(firstInstall, File.ReadAllText(installedTime));
+
+            // A device unplugged since it was listed: the handler gets the failure.
+            Directory.Delete(Path.Combine(t.State, "emu1"), true);
+            var failed = TestDevice.TryInstall(device, workDir);
+            Assert.Null(failed.Item1);
+            Assert.IsAssignableFrom<InvalidOperationException>(failed.Item2);
+        }
+
+        [Fact]
+        public void InstallPackage_ReinstallsAPackageGoneFromTheDevice()
+        {
+            // From Android 7 (SDK 24) on, run-as names an unknown package in other words.
+            string deviceDir = t.AddDevice("emu1");
+            File.AppendAllText(Path.Combine(deviceDir, "build.prop"), "ro.build.version.sdk=24\n");
+            string workDir = t.LayOutBuild("game", false);
+            AndroidDevice device = ConnectedDevices().Single();
+
+            InstalledAndroidActivity installed = TestDevice.Install(device, workDir);
+            Assert.Null(TestDevice.Await<Exception>(done => installed.UnInstallPackageAsync((package, error) => done(error))));
+
+            TestDevice.Install(device, workDir);
+            Assert.True(File.Exists(Path.Combine(deviceDir, "packages", TestDevice.Package, "base.apk")));
         }
 
         [Fact]
@@ -75,6 +151,7 @@ namespace ApkLauncher.Tests
 
             installed.StartActivity(true);
             Assert.Single(t.Running("emu1", TestDevice.Package));
+            Assert.Equal(1, AdbFacade.AdbRetrieveNumProcesses(installed.MobileDevice, TestDevice.Package));
 
             Func<Exception> uninstall = () => TestDevice.Await<Exception>(done => installed.UnInstallPackageAsync((package, error) => done(error)));
             Assert.Null(uninstall());

@@ -23,7 +23,8 @@ namespace ApkLauncher.Tests
         public const string LibName = "demo";
 
         public static readonly string Stubs = FindStubs();
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "apklauncher-" + Guid.NewGuid().ToString("N"));
+        // Holds a space, as folders such as "Visual Studio 2013\Projects" do.
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "apklauncher " + Guid.NewGuid().ToString("N"));
         public readonly string State;
 
         public TestDevice()
@@ -58,14 +59,14 @@ namespace ApkLauncher.Tests
             return dir;
         }
 
-        public static void WriteManifest(string path, string package = Package)
+        public static void WriteManifest(string path, string package = Package, string label = "Demo")
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path,
 $@"<?xml version=""1.0"" encoding=""utf-8""?>
 <manifest xmlns:android=""http://schemas.android.com/apk/res/android"" package=""{package}"">
   <uses-sdk android:minSdkVersion=""9"" />
-  <application android:label=""Demo"" android:hasCode=""false"">
+  <application android:label=""{label}"" android:hasCode=""false"">
     <activity android:name=""{Activity}"">
       <meta-data android:name=""android.app.lib_name"" android:value=""{LibName}"" />
     </activity>
@@ -76,12 +77,13 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
         }
 
         /// <summary>
-        /// Builds dir/app.apk with Debian's aapt: a native library for each ABI and, if asked,
-        /// lib/&lt;abi&gt;/gdbserver.
+        /// Builds dir/app.apk with Debian's aapt from dir/AndroidManifest.xml, written first unless
+        /// it is there: a native library for each ABI and, if asked, lib/&lt;abi&gt;/gdbserver.
         /// </summary>
         public static string BuildApk(string dir, bool withGdbServer, params string[] abis)
         {
-            WriteManifest(Path.Combine(dir, "AndroidManifest.xml"));
+            if (!File.Exists(Path.Combine(dir, "AndroidManifest.xml")))
+                WriteManifest(Path.Combine(dir, "AndroidManifest.xml"));
             Run(dir, "aapt", "package -f -M AndroidManifest.xml -I /usr/share/android-framework-res/framework-res.apk -F app.apk");
             var entries = abis.Select(abi => $"lib/{abi}/lib{LibName}.so").ToList();
             if (withGdbServer)
@@ -136,13 +138,19 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
         /// <summary>Installs the build in workDir on the device the way Connect does.</summary>
         public static InstalledAndroidActivity Install(AndroidDevice device, string workDir)
         {
+            var result = TryInstall(device, workDir);
+            Assert.Null(result.Item2);
+            return result.Item1;
+        }
+
+        /// <summary>As Install; gives what the install handler was called with.</summary>
+        public static Tuple<InstalledAndroidActivity, Exception> TryInstall(AndroidDevice device, string workDir)
+        {
             string apk = ApkOf(workDir);
             string arch = AaptFacade.AaptGetApkArch(apk);
             AndroidActivity activity = AndroidActivity.CreateActivityFromManifest(Path.Combine(workDir, HelpfulFunctions.GetApkManifestFile(arch)), arch);
-            var result = Await<Tuple<InstalledAndroidActivity, Exception>>(done =>
+            return Await<Tuple<InstalledAndroidActivity, Exception>>(done =>
                 activity.InstallPackageAsync(device, apk, workDir, (installed, error) => done(Tuple.Create(installed, error))));
-            Assert.Null(result.Item2);
-            return result.Item1;
         }
 
         /// <summary>Waits for the callback that an ...Async call of the add-in gives its handler.</summary>

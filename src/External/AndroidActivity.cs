@@ -18,6 +18,7 @@ namespace ApkLauncher.External
         internal sealed class XmlTreeParseException : InvalidOperationException
         {
             internal XmlTreeParseException(string message) : base(message) {}
+            private XmlTreeParseException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context) {}
         };
 
 
@@ -110,14 +111,13 @@ namespace ApkLauncher.External
                 // Zero ticks always forces an install.
                 if (deviceAPKTime.Ticks != 0)
                 {
-                    // Year 1 with nonzero ticks is treated as not installed. The marker file then
-                    // stands in for the device time: its write time is when the last check
-                    // happened.
+                    // Year 1 with nonzero ticks means the device time could not be read. The marker
+                    // file then stands in for it, while the package is on the device: its write time
+                    // is when the last check happened.
                     if (deviceAPKTime.Year == 1)
                     {
-                        // In this case the package has not been installed on the device anywee
                         // Next we compare our current time with the last check
-                        if (File.Exists(TempCheckFile))
+                        if (File.Exists(TempCheckFile) && Internal.AdbFacade.AdbFetch3rdPartyPackageList(device).Contains(this.PackageName))
                         {
                             DateTime lastCheckTime = File.GetLastWriteTimeUtc(TempCheckFile);
 
@@ -160,8 +160,8 @@ namespace ApkLauncher.External
             }
             catch
             {
-                // The device didnt have package installed.. 
-                return null;
+                // The failure reaches the caller, and through InstallPackageAsync its handler.
+                throw;
             } 
             return result;
         }
@@ -315,6 +315,10 @@ namespace ApkLauncher.External
                                 {
                                     // Values with a raw form keep only the text before "(Raw".
                                     tidyVal = val.Substring(0, val.IndexOf("(Raw"));
+                                }
+                                else
+                                {
+                                    tidyVal = val;
                                 }
                                 if (tidyVal.StartsWith("\""))
                                 {

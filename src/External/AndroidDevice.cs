@@ -84,8 +84,7 @@ namespace ApkLauncher.External
         }
 
         /// <summary>
-        /// Errors are swallowed and the devices found so far are returned, so an adb failure may
-        /// look like an empty or partial list.
+        /// An adb failure reaches the caller, and through GetConnectedDevicesAsync its handler.
         /// </summary>
         public static List<AndroidDevice> GetConnectedDevices()
         {
@@ -101,7 +100,7 @@ namespace ApkLauncher.External
             }
             catch
             {
-                return outDevices;
+                throw;
             }
             return outDevices;
         }

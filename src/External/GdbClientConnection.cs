@@ -46,11 +46,15 @@ namespace ApkLauncher.External
             string toolchainFolder = Path.Combine(AdbFacade.getNDKRoot(), "toolchains");
 
             string gdbName = "arm-linux-androideabi";
+            // The ARM toolchain's folder and tools share one name; the x86 toolchain's tools are
+            // named i686-linux-android.
+            string gdbTools = gdbName;
             // Only "x86" picks the x86 toolchain. Every other arch value, including null, falls
             // back to the ARM toolchain.
             if (connection.Activity.Arch == "x86")
             {
                 gdbName = "x86";
+                gdbTools = "i686-linux-android";
             }
             string gdbVersion = "4.6";
             // Gives a path such as toolchains/x86-4.6/prebuilt under the NDK root. Only toolchain
@@ -75,7 +79,7 @@ namespace ApkLauncher.External
                     throw new GdbClientConfigurationException("Could not find windows or windows-x86_64 folder under " + gdbPrebuiltFolder);
                 }
             }
-            string gdbPath = Path.Combine(prebuiltFolder, "bin", gdbName + "-gdb.exe");
+            string gdbPath = Path.Combine(prebuiltFolder, "bin", gdbTools + "-gdb.exe");
             var prototype =
                 new ConsoleProcessPrototype(this._Connection.WorkingDirectory, gdbPath, args, outputHandler, errorHandler);
             // The client is started in the server connection's working directory, so relative

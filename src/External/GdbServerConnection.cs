@@ -119,7 +119,8 @@ namespace ApkLauncher.External
                 string solibpath = String.Format("set solib-search-path {0}", this.TempDirectory.Replace("\\", "/") + "/");
                 sw.WriteLine(solibpath);
 
-                string filepath = String.Format("file {0}", this.AppProcessHost.Replace("\\", "/"));
+                // Quoted, since gdb splits the file command's argument at spaces.
+                string filepath = String.Format("file \"{0}\"", this.AppProcessHost.Replace("\\", "/"));
                 sw.WriteLine(filepath);
 
                 // No host is given, so gdb connects to the local forwarded port.
@@ -160,18 +161,22 @@ namespace ApkLauncher.External
         private void attachDebuggerToApplication(bool BlockUntilStarted, int port)
         {
             this._GdbServer = this.Activity.AttachDebuggerToActivity(port);
+            // Gives up after ten seconds, as StartActivity does, when gdbserver never shows up
+            // because it failed to start.
+            DateTime giveUp = DateTime.Now.AddSeconds(10);
             // wait until the process is ready (is there any way to know without polling?)
             while (BlockUntilStarted)
             {
                 try
                 {
-                    // Polls by process name until gdbserver shows up. There is no timeout and only
-                    // a 1 ms sleep, so this loops for as long as gdbserver never appears.
+                    // Polls by process name until gdbserver shows up, with a 1 ms sleep.
                     AdbFacade.AdbRetrieveProcessId(this.MobileDevice, "lib/gdbserver");
                     BlockUntilStarted = false;
                 }
                 catch (ProcessIdNotFoundException)
                 {
+                    if (DateTime.Now > giveUp)
+                        throw;
                     BlockUntilStarted = true;
                     Thread.Sleep(1);
                 }
@@ -277,6 +282,8 @@ namespace ApkLauncher.External
             }
             catch
             {
+                // Ends the gdbserver console process that the attach may have started.
+                connection.Dispose();
                 return null;
             }
 

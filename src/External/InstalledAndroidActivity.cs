@@ -129,7 +129,6 @@ namespace ApkLauncher.External
         public override int GetHashCode()
         {
             return this.PackageName.GetHashCode() ^ 
-                this.DataDirectory.GetHashCode() ^ 
                 this.MobileDevice.GetHashCode() ^ 
                 this.ActivityName.GetHashCode();
         }

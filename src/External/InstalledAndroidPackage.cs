@@ -7,7 +7,7 @@ namespace ApkLauncher.External
 
     /// <summary>
     /// Two packages are equal when they have the same device and name. DataDirectory is left out of
-    /// Equals but included in GetHashCode.
+    /// Equals and GetHashCode.
     /// </summary>
     public class InstalledAndroidPackage
     {
@@ -65,10 +65,9 @@ namespace ApkLauncher.External
 
         public override int GetHashCode()
         {
-            // This throws when PackageName, DataDirectory or MobileDevice is null, even though
-            // Equals allows a null device.
+            // This throws when PackageName or MobileDevice is null, even though Equals allows a
+            // null device.
             return this.PackageName.GetHashCode() ^ 
-                this.DataDirectory.GetHashCode() ^ 
                 this.MobileDevice.GetHashCode();
         }
 

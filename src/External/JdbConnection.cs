@@ -43,7 +43,7 @@ namespace ApkLauncher.External
             AdbFacade.AdbForwardJdwpPort(this.MobileDevice, this.Port, this.Activity.getPackageName, pid);
 
             // "jdb" must be on PATH, since no folder is given for it.
-            string args = string.Format("-connect com.sun.jdi.SocketAttach:hostname=localhost,port={0}  -sourcepath {1}", this.Port, this.SourceDir);
+            string args = string.Format("-connect com.sun.jdi.SocketAttach:hostname=localhost,port={0}  -sourcepath \"{1}\"", this.Port, this.SourceDir);
 
             var prototype =
                 new ConsoleProcessPrototype(this.WorkingDir, "jdb", args, outputHandler, errorHandler);

@@ -34,8 +34,8 @@ namespace ApkLauncher.Internal {
         }
 
         internal static Stream AaptDumpXmlTree(string package, string resource) {
-            string args = string.Format("dump xmltree {0} {1}", package, resource);
-            ConsoleProcessPrototype process = new ConsoleProcessPrototype("aapt", args, true);
+            string args = string.Format("dump xmltree \"{0}\" {1}", package, resource);
+            ConsoleProcessPrototype process = new ConsoleProcessPrototype(System.IO.Path.Combine(AdbFacade.getSDKRoot(), HelpfulFunctions.GetBuildToolsPath(), "aapt"), args, true);
             ConsoleProcessInfo info = ConsoleProcess.executeConsoleCommand(process);
             string formattedMessage = FormatExceptionMessages(DumpXmlTreeFailedMsg, args, info);
             if (ExceptionCondition(info))
@@ -45,7 +45,7 @@ namespace ApkLauncher.Internal {
         }
 
         internal static String AaptGetApkArch(string package) {
-            var args = String.Format("dump badging {0}", package);
+            var args = String.Format("dump badging \"{0}\"", package);
             // Stays empty if no native-code line appears, for example when the package has no
             // native libraries.
             string arch = "";

@@ -178,7 +178,7 @@ namespace ApkLauncher.Internal
 
 		internal static void AdbPullDataFromDevice ( AndroidDevice device, string from, string to)
 		{
-			string Arguments = string.Format("pull {0} {1}", from, to);
+			string Arguments = string.Format("pull {0} \"{1}\"", from, to);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
 			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
@@ -320,10 +320,8 @@ namespace ApkLauncher.Internal
 
 		internal static int AdbRetrieveNumProcesses (AndroidDevice device, string packageName)
 		{
-			// The pipe is passed to the device shell, but the loop counts output lines containing
-			// the package name. With wc -l the output is only a number, so the count depends on
-			// what the device shell returns.
-			string Arguments = string.Format("shell ps | grep {0} | wc -l", packageName);
+			// The loop counts the process list's lines that contain the package name.
+			string Arguments = string.Format("shell ps");
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
 
 			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs, true);
@@ -622,7 +620,7 @@ namespace ApkLauncher.Internal
 
 		internal static void AdbInstallPackage (AndroidDevice device, string PackagePath)
 		{
-			string Arguments = string.Format("install {0}", PackagePath);
+			string Arguments = string.Format("install \"{0}\"", PackagePath);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
 			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace ApkLauncher.Internal
 {
@@ -184,12 +185,19 @@ namespace ApkLauncher.Internal
                 }
             }
 
-            // A synchronous run blocks the caller until exit; any undrained redirected stream can
-            // deadlock this wait if the pipe fills.
+            // A synchronous run blocks the caller until exit. Meanwhile it reads each redirected
+            // stream that no handler reads to its end, so a child cannot stall on a full pipe.
+            Task<string> output = null, error = null;
             if (isSynchronized)
+            {
+                if (isRedirectingOutput && !isReadingStdOutAsync)
+                    output = _NetProcess.StandardOutput.ReadToEndAsync();
+                if (isRedirectingError && !isReadingStdErrAsync)
+                    error = _NetProcess.StandardError.ReadToEndAsync();
                 _NetProcess.WaitForExit();
+            }
 
-            _ProcessInfo = new ConsoleProcessInfo(_NetProcess, isSynchronized, isReadingStdOutAsync, isReadingStdErrAsync);
+            _ProcessInfo = new ConsoleProcessInfo(_NetProcess, isSynchronized, output?.Result, error?.Result);
         }
 
         internal static ConsoleProcessInfo executeConsoleCommandAsync(ConsoleProcessPrototype prototype)

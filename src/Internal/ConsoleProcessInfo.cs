@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 
 namespace ApkLauncher.Internal
 {
@@ -26,7 +27,11 @@ namespace ApkLauncher.Internal
         internal void WaitForExit(int ms)
         { _Process.WaitForExit(ms); }
 
-        internal ConsoleProcessInfo(Process process, bool isSynchronized, bool isReadingStdOutAsync, bool isReadingStdErrAsync)
+        /// <summary>
+        /// output and error are what a synchronous run read from the redirected streams that no
+        /// async handler consumes, or null.
+        /// </summary>
+        internal ConsoleProcessInfo(Process process, bool isSynchronized, string output, string error)
         {
             _Process = process;
 
@@ -37,8 +42,8 @@ namespace ApkLauncher.Internal
             // consumes them, since mixing sync and async reads on one stream throws.
             if (IsSynchronized)
             {
-                OutputStream = (process.StartInfo.RedirectStandardOutput && !isReadingStdOutAsync) ? process.StandardOutput : null;
-                ErrorStream = (process.StartInfo.RedirectStandardError && !isReadingStdErrAsync) ? process.StandardError : null;
+                OutputStream = output != null ? new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(output))) : null;
+                ErrorStream = error != null ? new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(error))) : null;
             } else
             {
                 OutputStream = null;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using System.Security.Permissions;
 
 namespace ApkLauncher.Internal {
@@ -10,10 +11,13 @@ namespace ApkLauncher.Internal {
     sealed class CouldNotKillAndroidApplicationException : InvalidOperationException {
         internal CouldNotKillAndroidApplicationException(string message)
             : base(message) { }
+        private CouldNotKillAndroidApplicationException(SerializationInfo info, StreamingContext context)
+            : base(info, context) { }
     }
 
     [Serializable]
     sealed class ProcessIdNotFoundException : InvalidOperationException {
         internal ProcessIdNotFoundException(string message) : base(message) { }
+        private ProcessIdNotFoundException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }
