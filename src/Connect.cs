@@ -222,7 +222,7 @@ namespace ApkLauncher
 				}
                 if (commandName == "ApkLauncher.Connect.GDBConsole")
                 {
-                    ToggleGdbConsole();
+                    ShowGdbConsole();
                     handled = true;
                     return;
                 }
@@ -294,7 +294,7 @@ namespace ApkLauncher
                         {
                             // Relative paths of the startup project are resolved against the
                             // solution directory.
-                            string sInstallPath = Path.GetDirectoryName((solution as Solution).FullName);
+                            string solutionDirectory = Path.GetDirectoryName((solution as Solution).FullName);
 
                             // Get Startup project
                             string StartupProject = (string)((Array)(solution as Solution).SolutionBuild.StartupProjects).GetValue(0);
@@ -334,7 +334,7 @@ namespace ApkLauncher
                                 // StartupProject is a path relative to the solution, e.g.
                                 // "Game\\Game.vcxproj" under "C:\\Sln" gives a working directory
                                 // of "C:\\Sln\\Game".
-                                workingDir = (Path.GetFullPath(Path.Combine(sInstallPath, Path.GetDirectoryName(StartupProject))));
+                                workingDir = (Path.GetFullPath(Path.Combine(solutionDirectory, Path.GetDirectoryName(StartupProject))));
 
                                 Configuration conf = WantedProject.ConfigurationManager.ActiveConfiguration;
 
@@ -624,9 +624,8 @@ namespace ApkLauncher
             }
         }
 
-        private void ToggleGdbConsole()
+        private void ShowGdbConsole()
         {
-            // Only shows the window; despite the name it never hides it.
             toolWindow.Visible = true;
         }
     }

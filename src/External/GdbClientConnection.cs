@@ -45,21 +45,21 @@ namespace ApkLauncher.External
 
             string toolchainFolder = Path.Combine(AdbFacade.getNDKRoot(), "toolchains");
 
-            string gdbName = "arm-linux-androideabi";
+            string toolchainName = "arm-linux-androideabi";
             // The ARM toolchain's folder and tools share one name; the x86 toolchain's tools are
             // named i686-linux-android.
-            string gdbTools = gdbName;
+            string toolPrefix = toolchainName;
             // Only "x86" picks the x86 toolchain. Every other arch value, including null, falls
             // back to the ARM toolchain.
             if (connection.Activity.Arch == "x86")
             {
-                gdbName = "x86";
-                gdbTools = "i686-linux-android";
+                toolchainName = "x86";
+                toolPrefix = "i686-linux-android";
             }
             string gdbVersion = "4.6";
             // Gives a path such as toolchains/x86-4.6/prebuilt under the NDK root. Only toolchain
             // version 4.6 is ever looked for.
-            string gdbPrebuiltFolder = Path.Combine(toolchainFolder, gdbName + "-" + gdbVersion, "prebuilt");
+            string gdbPrebuiltFolder = Path.Combine(toolchainFolder, toolchainName + "-" + gdbVersion, "prebuilt");
 
             if (!Directory.Exists(gdbPrebuiltFolder))
             {
@@ -79,7 +79,7 @@ namespace ApkLauncher.External
                     throw new GdbClientConfigurationException("Could not find windows or windows-x86_64 folder under " + gdbPrebuiltFolder);
                 }
             }
-            string gdbPath = Path.Combine(prebuiltFolder, "bin", gdbTools + "-gdb.exe");
+            string gdbPath = Path.Combine(prebuiltFolder, "bin", toolPrefix + "-gdb.exe");
             var prototype =
                 new ConsoleProcessPrototype(this._Connection.WorkingDirectory, gdbPath, args, outputHandler, errorHandler);
             // The client is started in the server connection's working directory, so relative
@@ -116,7 +116,7 @@ namespace ApkLauncher.External
         /// Runs on a thread-pool thread. The handler is called exactly once, with either a
         /// connection or the exception, and on that same pool thread rather than the UI thread.
         /// </summary>
-        private static void DoWorkStartGdbServerFunction(Object stateInfo)
+        private static void DoWorkStartGdbClientFunction(Object stateInfo)
         {
             var args = (GdbClientConnection.DoWorkStartGdbClientArgs)stateInfo;
             GdbClientConnection resultConnection;
@@ -156,7 +156,7 @@ namespace ApkLauncher.External
                 Handler = handler
             };
 
-            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(DoWorkStartGdbServerFunction), args);
+            System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(DoWorkStartGdbClientFunction), args);
         }
 
         public void connectToServer(string HostInfo, UInt16 Port)

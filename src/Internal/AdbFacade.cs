@@ -437,8 +437,8 @@ namespace ApkLauncher.Internal
 			int noSuchGdb = 0;
 			while(!cpinfo.OutputStream.EndOfStream)
 			{
-				var tokens = cpinfo.OutputStream.ReadLine();
-				if(tokens.Contains("No such"))
+				var line = cpinfo.OutputStream.ReadLine();
+				if(line.Contains("No such"))
 				{
 					++noSuchGdb;
 				}
@@ -522,7 +522,7 @@ namespace ApkLauncher.Internal
 
 			if (ExceptionCondition(cpinfo)) throw new InvalidOperationException(exceptionMessages);
 
-			List<string> addOnIds = new List<string>();
+			List<string> serialNumbers = new List<string>();
 			// Matches "serial<TAB>state" rows. The "List of devices" header is skipped before
 			// matching.
 			Regex deviceSnRegex = new Regex(@"(?<SerialNumber>[A-Za-z0-9\-_]+)\t[A-Za-z]+");
@@ -536,11 +536,11 @@ namespace ApkLauncher.Internal
 				Match m = deviceSnRegex.Match(data);
 				if (m != null && m.Length > 0)
 				{
-					addOnIds.Add(m.Groups["SerialNumber"].Value);
+					serialNumbers.Add(m.Groups["SerialNumber"].Value);
 				}
 			}
 
-			return addOnIds;
+			return serialNumbers;
 		}
 
 		internal static void AdbUpdateDeviceDetails (AndroidDevice device)
@@ -601,7 +601,7 @@ namespace ApkLauncher.Internal
 
 			if (ExceptionCondition(cpinfo)) throw new InvalidOperationException(exceptionMessages);
 
-			List<string> addOnIds = new List<string>();
+			List<string> packageNames = new List<string>();
 			while(!cpinfo.OutputStream.EndOfStream)
 			{
 				string data = cpinfo.OutputStream.ReadLine();
@@ -611,11 +611,11 @@ namespace ApkLauncher.Internal
 				Match m = pkgRegex.Match(data);
 				if (m != null && m.Length > 0)
 				{
-					addOnIds.Add(m.Groups["PackageName"].Value);
+					packageNames.Add(m.Groups["PackageName"].Value);
 				}
 			}
 
-			return addOnIds;
+			return packageNames;
 		}
 
 		internal static void AdbInstallPackage (AndroidDevice device, string PackagePath)

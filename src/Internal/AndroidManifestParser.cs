@@ -91,9 +91,9 @@ namespace ApkLauncher.Internal
             }
             );
 
-            int stringVal = 0;
-            if(Int32.TryParse(parser._StringItem, out stringVal))
-                return stringVal;
+            int sdkVersion = 0;
+            if(Int32.TryParse(parser._StringItem, out sdkVersion))
+                return sdkVersion;
 
             return -1;
         }

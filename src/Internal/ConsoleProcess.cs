@@ -128,11 +128,11 @@ namespace ApkLauncher.Internal
 
             // "/C" makes the interpreter exit after the command, so the process exit reflects the
             // command's end. Example: "cmd /C adb devices".
-            var cmdArgs = $"{DebuggerConstants.ComandoConsoleArgs} {prototype.ApplicationCommand} {prototype.ApplicationArgs}";
+            var cmdArgs = $"{DebuggerConstants.CommandConsoleArgs} {prototype.ApplicationCommand} {prototype.ApplicationArgs}";
 
             // UseShellExecute must be false for any redirection and for the working directory to
             // apply as a plain folder.
-            var startInfo = new ProcessStartInfo(DebuggerConstants.ComandoConsole, cmdArgs)
+            var startInfo = new ProcessStartInfo(DebuggerConstants.CommandConsole, cmdArgs)
             {
                 CreateNoWindow = !prototype.ShowConsole,
                 UseShellExecute = false,

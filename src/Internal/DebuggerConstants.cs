@@ -20,10 +20,10 @@ namespace ApkLauncher.Internal
         /// <summary>
         /// Console interpreter and its run-and-exit switch used for every ConsoleProcess launch.
         /// </summary>
-        internal const string ComandoConsole = "cmd";
+        internal const string CommandConsole = "cmd";
         internal const string AdbCommand = "adb";
         internal const string AdbPath = "platform-tools";
         internal const string AaptCommand = "aapt";
-        internal const string ComandoConsoleArgs = "/C";
+        internal const string CommandConsoleArgs = "/C";
     }
 }

@@ -11,10 +11,10 @@ using Xunit;
 namespace ApkLauncher.Tests
 {
     /// <summary>
-    /// The device, install, start and uninstall jobs through the public API, the way Connect calls
+    /// Device listing, install, start and uninstall through the public API, the way Connect calls
     /// them, on the stand-in adb.
     /// </summary>
-    public class DeviceJobTests : IDisposable
+    public class DeviceTests : IDisposable
     {
         private readonly TestDevice t = new TestDevice();
 

@@ -13,13 +13,13 @@ using Xunit;
 namespace ApkLauncher.Tests
 {
     /// <summary>
-    /// The debug jobs, joined as Connect joins them, on the stand-in device and NDK.
+    /// The debug session, joined as Connect joins it, on the stand-in device and NDK.
     /// </summary>
-    public class DebugJobTests : IDisposable
+    public class DebugTests : IDisposable
     {
         private readonly TestDevice t = new TestDevice();
 
-        public DebugJobTests()
+        public DebugTests()
         {
             t.AddDevice("emu1");
         }
