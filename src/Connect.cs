@@ -528,7 +528,7 @@ namespace ApkLauncher
                         gdbServer = GdbServerConnection.runGdbServerConnection(activity,
                             m_apkPath,
                             m_workingDir,
-                            55555,
+                            DebuggerConstants.GdbPort,
                             true,
                             m_DelayedDebuggerConnect);
                     }

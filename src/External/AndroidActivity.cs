@@ -105,7 +105,7 @@ namespace ApkLauncher.External
                 DateTime packageLastWriteTime = File.GetLastWriteTimeUtc(apkPackage);
 
                 // Then the time of the last check.. Stored in a txt file in the temp directory
-                string TempCheckFile = Path.Combine(workingDir, "AndroidTemp", Path.GetFileName(apkPackage) + device._SerialNumber + ".txt");                
+                string TempCheckFile = Path.Combine(workingDir, Internal.DebuggerConstants.TempDirectory, Path.GetFileName(apkPackage) + device._SerialNumber + ".txt");                
                 Int64 TicksOnDevice = deviceAPKTime.Ticks;
 
                 // Zero ticks always forces an install.

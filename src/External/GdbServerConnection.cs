@@ -90,7 +90,7 @@ namespace ApkLauncher.External
 
         public string getGdbInitPath()
         {
-            return String.Format("{0}/{1}", this.TempDirectory, "gdbinit");
+            return String.Format("{0}/{1}", this.TempDirectory, DebuggerConstants.GdbInit);
         }
 
         public void Dispose()
@@ -170,7 +170,7 @@ namespace ApkLauncher.External
                 try
                 {
                     // Polls by process name until gdbserver shows up, with a 1 ms sleep.
-                    AdbFacade.AdbRetrieveProcessId(this.MobileDevice, "lib/gdbserver");
+                    AdbFacade.AdbRetrieveProcessId(this.MobileDevice, DebuggerConstants.GdbServerPath);
                     BlockUntilStarted = false;
                 }
                 catch (ProcessIdNotFoundException)

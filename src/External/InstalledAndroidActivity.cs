@@ -72,7 +72,7 @@ namespace ApkLauncher.External
         {
             try
             {
-                int processId = AdbFacade.AdbRetrieveProcessId(this.MobileDevice, "lib/gdbserver");
+                int processId = AdbFacade.AdbRetrieveProcessId(this.MobileDevice, DebuggerConstants.GdbServerPath);
                 // Looks up gdbserver's process id but kills it under this package name.
                 AdbFacade.AdbKillApplication(this.MobileDevice, this.PackageName, processId);
             }
@@ -85,7 +85,7 @@ namespace ApkLauncher.External
         internal void CheckIfGdbServerInPackage()
         {
             // throws exception
-            AdbFacade.AdbCheckIfApplicationGdbServerPresent(this.MobileDevice, this.DataDirectory, "lib/gdbserver");
+            AdbFacade.AdbCheckIfApplicationGdbServerPresent(this.MobileDevice, this.DataDirectory, DebuggerConstants.GdbServerPath);
         }
 
         public void StartActivity(bool BlockUntilStarted)

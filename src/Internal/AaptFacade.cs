@@ -35,7 +35,7 @@ namespace ApkLauncher.Internal {
 
         internal static Stream AaptDumpXmlTree(string package, string resource) {
             string args = string.Format("dump xmltree \"{0}\" {1}", package, resource);
-            ConsoleProcessPrototype process = new ConsoleProcessPrototype(System.IO.Path.Combine(AdbFacade.getSDKRoot(), HelpfulFunctions.GetBuildToolsPath(), "aapt"), args, true);
+            ConsoleProcessPrototype process = new ConsoleProcessPrototype(System.IO.Path.Combine(AdbFacade.getSDKRoot(), HelpfulFunctions.GetBuildToolsPath(), DebuggerConstants.AaptCommand), args, true);
             ConsoleProcessInfo info = ConsoleProcess.executeConsoleCommand(process);
             string formattedMessage = FormatExceptionMessages(DumpXmlTreeFailedMsg, args, info);
             if (ExceptionCondition(info))
@@ -49,7 +49,7 @@ namespace ApkLauncher.Internal {
             // Stays empty if no native-code line appears, for example when the package has no
             // native libraries.
             string arch = "";
-            ConsoleProcessPrototype process = new ConsoleProcessPrototype(System.IO.Path.Combine(AdbFacade.getSDKRoot(), HelpfulFunctions.GetBuildToolsPath(), "aapt"), args, delegate(object sender, DataReceivedEventArgs e)
+            ConsoleProcessPrototype process = new ConsoleProcessPrototype(System.IO.Path.Combine(AdbFacade.getSDKRoot(), HelpfulFunctions.GetBuildToolsPath(), DebuggerConstants.AaptCommand), args, delegate(object sender, DataReceivedEventArgs e)
             {
                 // Output callbacks end with a null Data, so both null and empty lines are skipped.
                 if (e.Data != null) {

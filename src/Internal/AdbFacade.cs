@@ -88,14 +88,14 @@ namespace ApkLauncher.Internal
 		internal static void AdbKillServer ()
 		{
 			string Arguments = string.Format("kill-server");
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , Arguments);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , Arguments);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 		}
 
 		internal static void AdbStartServer ()
 		{
 			string Arguments = string.Format("start-server");
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , Arguments);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , Arguments);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 		}
 
@@ -180,7 +180,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("pull {0} \"{1}\"", from, to);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(DataCouldNotBePulledMsg, compositeArgs, cpinfo);
@@ -196,7 +196,7 @@ namespace ApkLauncher.Internal
 		{
 			string compositeArgs = ConsDeviceIdentifier(device, "shell ls /data");
 
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , compositeArgs, true);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , compositeArgs, true);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 			while(!cpinfo.OutputStream.EndOfStream)
 			{
@@ -220,7 +220,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("shell run-as {0} stat -c %Y /data/data/{0}", packageName);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , compositeArgs, true);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , compositeArgs, true);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(ProcessIdNotFoundMsg, compositeArgs, cpinfo);
@@ -272,7 +272,7 @@ namespace ApkLauncher.Internal
 			// The PID column index comes from the header row. Any line that contains the package
 			// name as a substring overwrites pid, so the last match wins. A line seen before the
 			// header uses index 0.
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs, delegate(object sender, DataReceivedEventArgs e)
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs, delegate(object sender, DataReceivedEventArgs e)
 			                                                         {          if(e.Data != null)
 			                                                                    {          if (!String.IsNullOrEmpty(e.Data))
 			                                                                               {
@@ -324,7 +324,7 @@ namespace ApkLauncher.Internal
 			string Arguments = string.Format("shell ps");
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
 
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs, true);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs, true);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(NoProcessRunningMsg, compositeArgs, cpinfo);
@@ -355,7 +355,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("shell run-as {0} kill {1}", packageName, pid);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(CouldNotKillApplicationMsg, compositeArgs, cpinfo);
@@ -380,7 +380,7 @@ namespace ApkLauncher.Internal
 				Arguments = string.Format("forward tcp:{0} tcp:{0}", from);
 			}
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(CouldNotForwardTcpMsg, compositeArgs, cpinfo);
@@ -392,7 +392,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("forward tcp:{0} jdwp:{1}", from, pid);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(CouldNotForwardJdwpMsg, compositeArgs, cpinfo);
@@ -407,7 +407,7 @@ namespace ApkLauncher.Internal
 			// EndsWith.
 			string Arguments = string.Format("shell run-as {0} /system/bin/sh -c pwd", packageName);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs, true);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs, true);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(CouldNotFetchDataDirectoryMsg, compositeArgs, cpinfo);
@@ -424,7 +424,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("shell ls {0}/{1}", dataDirectory, gdbLocation);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs, true);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs, true);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(CheckIfGdbServerPresentFailedMsg, compositeArgs, cpinfo);
@@ -451,7 +451,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = "shell am clear-debug-app";
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(CouldNotClearDebugAppMsg, compositeArgs, cpinfo);
@@ -465,7 +465,7 @@ namespace ApkLauncher.Internal
 			// AdbStartApplicationOnTheDevice.
 			string Arguments = string.Format("shell am set-debug-app -w {0}", packageName);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(CouldNotSetDebugAppMsg, compositeArgs, cpinfo);
@@ -477,7 +477,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("shell am start -n {0}/{1}", packageName, programName);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(ApplicationCouldNotBeStartedMsg, compositeArgs, cpinfo);
@@ -502,7 +502,7 @@ namespace ApkLauncher.Internal
 				Arguments = string.Format("shell run-as {0} lib/gdbserver :{1} --attach {2} &", packageName, port, pid);
 			}
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommandAsync(cp);
 
 			string exceptionMessages = FormatExceptionMessages(DebuggerCouldNotBeAttachedMsg, compositeArgs, cpinfo);
@@ -515,7 +515,7 @@ namespace ApkLauncher.Internal
 		internal static List<string> AdbFetchDeviceList ()
 		{
 			string Arguments = string.Format("devices");
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , Arguments, true);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , Arguments, true);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(ListOfDevicesNotFetchedMsg, Arguments, cpinfo);
@@ -551,7 +551,7 @@ namespace ApkLauncher.Internal
 			// written from the output callback as lines arrive, and a later line overwrites an
 			// earlier one.
 			Regex devicePropRegex = new Regex(@"ro\.product\.(?<Label>[A-Za-z0-9]+)=(?<Value>.+)");
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , compositeArgs, delegate(object sender, DataReceivedEventArgs e)
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , compositeArgs, delegate(object sender, DataReceivedEventArgs e)
 			                                                         {          if(e.Data != null)
 			                                                                    {          if (!String.IsNullOrEmpty(e.Data))
 			                                                                               {
@@ -580,7 +580,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("shell dumpsys");
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs, outputHandler);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs, outputHandler);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommandAsync(cp);
 
 			string exceptionMessages = FormatExceptionMessages(CouldNotDumpSystemInformationMsg, compositeArgs, cpinfo);
@@ -594,7 +594,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("shell /system/bin/pm list packages -3");
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb") , compositeArgs, true);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , compositeArgs, true);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(ListOfPackagesNotFetchedMsg, compositeArgs, cpinfo);
@@ -622,7 +622,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("install \"{0}\"", PackagePath);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(PackageCouldNotBeInstalledMsg, compositeArgs, cpinfo);
@@ -634,7 +634,7 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("uninstall {0}", PackageName);
 			string compositeArgs = ConsDeviceIdentifier(device, Arguments);
-			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), "platform-tools", "adb"), compositeArgs);
+			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand), compositeArgs);
 			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
 
 			string exceptionMessages = FormatExceptionMessages(PackageCouldNotBeUninstalledMsg, compositeArgs, cpinfo);
