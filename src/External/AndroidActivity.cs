@@ -91,79 +91,68 @@ namespace ApkLauncher.External
         // Install the Package onto the selected device. 
         public InstalledAndroidActivity InstallPackage(AndroidDevice device, string apkPackage, string workingDir)
         {
-            InstalledAndroidActivity result;
-            try
+            // Defaults to installing; the code only skips installing when a timestamp proves
+            // the package is up to date.
+            bool needInstall = true;
+            // Trigger the installation based on the timeflags
+            // First require the last modified time of the apk one the installation device
+            DateTime deviceAPKTime = Internal.AdbFacade.AdbRetrieveModifiedTime(device, this.PackageName); 
+            
+            // Then the time of the last upload of the apk
+            DateTime packageLastWriteTime = File.GetLastWriteTimeUtc(apkPackage);
+
+            // Then the time of the last check.. Stored in a txt file in the temp directory
+            string TempCheckFile = Path.Combine(workingDir, Internal.DebuggerConstants.TempDirectory, Path.GetFileName(apkPackage) + device._SerialNumber + ".txt");                
+
+            // Zero ticks always forces an install.
+            if (deviceAPKTime.Ticks != 0)
             {
-                // Defaults to installing; the code only skips installing when a timestamp proves
-                // the package is up to date.
-                bool needInstall = true;
-                // Trigger the installation based on the timeflags
-                // First require the last modified time of the apk one the installation device
-                DateTime deviceAPKTime = Internal.AdbFacade.AdbRetrieveModifiedTime(device, this.PackageName); 
-                
-                // Then the time of the last upload of the apk
-                DateTime packageLastWriteTime = File.GetLastWriteTimeUtc(apkPackage);
-
-                // Then the time of the last check.. Stored in a txt file in the temp directory
-                string TempCheckFile = Path.Combine(workingDir, Internal.DebuggerConstants.TempDirectory, Path.GetFileName(apkPackage) + device._SerialNumber + ".txt");                
-                Int64 TicksOnDevice = deviceAPKTime.Ticks;
-
-                // Zero ticks always forces an install.
-                if (deviceAPKTime.Ticks != 0)
+                // Year 1 with nonzero ticks means the device time could not be read. The marker
+                // file then stands in for it, while the package is on the device: its write time
+                // is when the last check happened.
+                if (deviceAPKTime.Year == 1)
                 {
-                    // Year 1 with nonzero ticks means the device time could not be read. The marker
-                    // file then stands in for it, while the package is on the device: its write time
-                    // is when the last check happened.
-                    if (deviceAPKTime.Year == 1)
+                    // Next we compare our current time with the last check
+                    if (File.Exists(TempCheckFile) && Internal.AdbFacade.AdbFetch3rdPartyPackageList(device).Contains(this.PackageName))
                     {
-                        // Next we compare our current time with the last check
-                        if (File.Exists(TempCheckFile) && Internal.AdbFacade.AdbFetch3rdPartyPackageList(device).Contains(this.PackageName))
-                        {
-                            DateTime lastCheckTime = File.GetLastWriteTimeUtc(TempCheckFile);
+                        DateTime lastCheckTime = File.GetLastWriteTimeUtc(TempCheckFile);
 
-                            // We compare the time of the check with the time it was modified last
-                            if (lastCheckTime > packageLastWriteTime)
-                            {
-                                // We dont need to upload the file as we have not rebuilt the apk since our last check
-                                needInstall = false;
-                            }
-                        }
-                    }
-                    else
-                    {
-                        // This is the case where the package is already installed on the device. 
-                        // We compare the last modified for when it was installed & the package file
-                        if (deviceAPKTime > packageLastWriteTime)
+                        // We compare the time of the check with the time it was modified last
+                        if (lastCheckTime > packageLastWriteTime)
                         {
+                            // We dont need to upload the file as we have not rebuilt the apk since our last check
                             needInstall = false;
                         }
                     }
                 }
-
-                if (needInstall)
-                {
-                    Internal.AdbFacade.AdbInstallPackage(device, apkPackage);
-                }
-
-                // It is a persevered assumption that the working directory.. and therefore temporary will exist
-                // Next we make sure that the tmp file exits and update the time        
-                if (File.Exists(TempCheckFile) == false)
-                {
-                    File.Create(TempCheckFile).Dispose();
-                }
                 else
                 {
-                    File.SetLastWriteTime(TempCheckFile, DateTime.Now);
+                    // This is the case where the package is already installed on the device. 
+                    // We compare the last modified for when it was installed & the package file
+                    if (deviceAPKTime > packageLastWriteTime)
+                    {
+                        needInstall = false;
+                    }
                 }
-
-                result = InstalledAndroidActivity.InternalCreateInstalledActivity(device, this.PackageName, this.ActivityName, this.LibName, this.Arch);
             }
-            catch
+
+            if (needInstall)
             {
-                // The failure reaches the caller, and through InstallPackageAsync its handler.
-                throw;
-            } 
-            return result;
+                Internal.AdbFacade.AdbInstallPackage(device, apkPackage);
+            }
+
+            // It is a persevered assumption that the working directory.. and therefore temporary will exist
+            // Next we make sure that the tmp file exits and update the time        
+            if (File.Exists(TempCheckFile) == false)
+            {
+                File.Create(TempCheckFile).Dispose();
+            }
+            else
+            {
+                File.SetLastWriteTime(TempCheckFile, DateTime.Now);
+            }
+
+            return InstalledAndroidActivity.InternalCreateInstalledActivity(device, this.PackageName, this.ActivityName, this.LibName, this.Arch);
         }
 
 

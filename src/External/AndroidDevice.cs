@@ -33,7 +33,7 @@ namespace ApkLauncher.External
         private static void DoWorkFetchDevicesFunction(object stateInfo)
         {
             var args = (DoWorkFetchDevicesArgs)stateInfo;
-            var result = new List<AndroidDevice>();
+            List<AndroidDevice> result;
 
             try
             {
@@ -89,18 +89,10 @@ namespace ApkLauncher.External
         public static List<AndroidDevice> GetConnectedDevices()
         {
             var outDevices = new List<AndroidDevice>();
-            try
+            var deviceSerials = Internal.AdbFacade.AdbFetchDeviceList();
+            foreach(var serial in deviceSerials)
             {
-                var deviceSerials = Internal.AdbFacade.AdbFetchDeviceList();
-                foreach(var serial in deviceSerials)
-                {
-                    outDevices.Add(new AndroidDevice(serial));
-                }
-
-            }
-            catch
-            {
-                throw;
+                outDevices.Add(new AndroidDevice(serial));
             }
             return outDevices;
         }
