@@ -188,11 +188,11 @@ namespace ApkLauncher
 				{
                     // Both commands are always enabled, whether or not a solution is open;
                     // DisplayLaunchForm reports a missing solution itself.
-                    status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
+                    status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}
                 if (commandName == "ApkLauncher.Connect.GDBConsole")
                 {
-                    status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
+                    status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
                 }
             }
         }
@@ -283,30 +283,30 @@ namespace ApkLauncher
                     {
                         string errorString = "";
 
-                        Solution solution = (Solution)_applicationObject.Solution;
+                        Solution solution = _applicationObject.Solution;
                         EnvDTE.Debugger debugger = _applicationObject.Debugger;
                         // Captured on the UI thread here; InstalledPackage later reads it from a
                         // worker thread.
                         m_breakpoints = debugger.Breakpoints;
 
                         // First check if there is a solution open
-                        if ((solution as Solution).FullName != "")
+                        if (solution.FullName != "")
                         {
                             // Relative paths of the startup project are resolved against the
                             // solution directory.
-                            string solutionDirectory = Path.GetDirectoryName((solution as Solution).FullName);
+                            string solutionDirectory = Path.GetDirectoryName(solution.FullName);
 
                             // Get Startup project
-                            string StartupProject = (string)((Array)(solution as Solution).SolutionBuild.StartupProjects).GetValue(0);
+                            string StartupProject = (string)((Array)solution.SolutionBuild.StartupProjects).GetValue(0);
 
                             // Get Config name used to build thing
-                            SolutionConfiguration config = (solution as Solution).SolutionBuild.ActiveConfiguration;
+                            SolutionConfiguration config = solution.SolutionBuild.ActiveConfiguration;
                             // The name is used as a key into the VC project's Configurations
                             // collection, so it must match exactly, including the platform part.
                             string ConfigName = config.Name + "|" + ((SolutionConfiguration2)config).PlatformName; // Of the form Debug|x64
 
                             // Test they can actually find the Startup project and get the 
-                            Projects projects = (solution as Solution).Projects;
+                            Projects projects = solution.Projects;
                             // Stays null when no root project or nested project carries the
                             // startup project's unique name, which leads to the error message.
                             Project WantedProject = null;

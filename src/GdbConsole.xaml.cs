@@ -232,10 +232,6 @@ namespace ApkLauncher {
         }
 
         private void mtbxText_Drop(object sender, DragEventArgs e) {
-            String data = (string)e.Data.GetData(DataFormats.UnicodeText, true);
-            if (!string.IsNullOrEmpty(data)) {
-                                        
-            }
             // Marked handled so dropped content never reaches the prompt text box.
             e.Handled = true;
         }

@@ -80,7 +80,7 @@ namespace ApkLauncher.External
               if (otherObject.MobileDevice != null && this.MobileDevice != null)
                   sameDevice = otherObject.MobileDevice.Equals(this.MobileDevice);
               else
-                  sameDevice = (object)this.MobileDevice == (object)otherObject.MobileDevice;
+                  sameDevice = this.MobileDevice == otherObject.MobileDevice;
 
               if (sameDevice && otherObject.PackageName.Equals(this.PackageName))
                   return true;

@@ -54,7 +54,7 @@ namespace ApkLauncher.Internal {
                 // Output callbacks end with a null Data, so both null and empty lines are skipped.
                 if (e.Data != null) {
                     if (!string.IsNullOrEmpty(e.Data)) {
-                        string output = e.Data as string;
+                        string output = e.Data;
                         char[] toSplit = { ' ' };
                         if (output.Contains("native-code")) {
                             // The line is split on spaces: a label and one ABI give that ABI, more

@@ -89,14 +89,14 @@ namespace ApkLauncher.Internal
 		{
 			string Arguments = string.Format("kill-server");
 			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , Arguments);
-			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
+			ConsoleProcess.executeConsoleCommand(cp);
 		}
 
 		internal static void AdbStartServer ()
 		{
 			string Arguments = string.Format("start-server");
 			ConsoleProcessPrototype cp = new ConsoleProcessPrototype(Path.Combine(getSDKRoot(), DebuggerConstants.AdbPath, DebuggerConstants.AdbCommand) , Arguments);
-			ConsoleProcessInfo cpinfo = ConsoleProcess.executeConsoleCommand(cp);
+			ConsoleProcess.executeConsoleCommand(cp);
 		}
 
 		public delegate void RestartServerHandler ();

@@ -67,18 +67,12 @@ namespace ApkLauncher.Internal
         /// </summary>
         internal static string GetApkTempDir(string arch)
         {
-            var tmpDir = "";
-            tmpDir = Path.Combine(DebuggerConstants.TempDirectory, arch);
-            return tmpDir;
+            return Path.Combine(DebuggerConstants.TempDirectory, arch);
         }
 
         internal static string GetApkManifestFile(string arch)
         {
-            var manifestFile = "";
-            var tmpDir = GetApkTempDir(arch);
-            manifestFile = Path.Combine(tmpDir, DebuggerConstants.ManifestFile);
-
-            return manifestFile;
+            return Path.Combine(GetApkTempDir(arch), DebuggerConstants.ManifestFile);
         }
 
         /// <summary>
@@ -86,18 +80,11 @@ namespace ApkLauncher.Internal
         /// </summary>
         internal static string GetApkBinDir(string arch)
         {
-            var binDir = "";
-            var tmpDir = GetApkTempDir(arch);
-            binDir = Path.Combine(tmpDir, DebuggerConstants.BinDir, arch);
-            return binDir;
+            return Path.Combine(GetApkTempDir(arch), DebuggerConstants.BinDir, arch);
         }
         internal static string GetApkDebugDir(string arch)
         {
-            var debugDir = "";
-            var tmpDir = GetApkTempDir(arch);
-            debugDir = Path.Combine(tmpDir, DebuggerConstants.DebugDir);
-
-            return debugDir;
+            return Path.Combine(GetApkTempDir(arch), DebuggerConstants.DebugDir);
         }
     }
 }
