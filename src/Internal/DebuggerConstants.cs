@@ -1,7 +1,7 @@
 namespace ApkLauncher.Internal
 {
     /// <summary>
-    /// Folder and file names joined into per-architecture paths by HelpfulFunctions.
+    /// Folder, file and tool names that the paths and commands are built from.
     /// </summary>
     public sealed class DebuggerConstants
     {
